@@ -16,7 +16,7 @@ namespace TalleZa
         protected override void RenderContents(HtmlTextWriter writer)
         {
             writer.Write("AE Birthday Web Part (UPS)<br>&copy; 2024 <a href='https://www.torvatec.example/sharepoint' title='Torvatec Engineering Sharepoint Homepage'>TORVATEC ENGINEERING AG</a>");
-            writer.Write("<br><span style='color:gray'>&nbsp;Version "+AEBirthday.Version+"</span>");
+            writer.Write("<br><span style='color:gray'>&nbsp;Version "+AEBirthday.version+"</span>");
             writer.Write("&nbsp;<a href='https://www.torvatec.example/apps/page.asp?Q=5787' target=_blank>(Details..)</a>");
             if (AEBirthday.licenseInfo != "") { writer.Write("<br/><font color=green>" + AEBirthday.licenseInfo + "</font>"); }
      }

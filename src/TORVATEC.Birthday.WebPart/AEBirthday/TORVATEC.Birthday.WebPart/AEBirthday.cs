@@ -142,6 +142,7 @@ namespace TalleZa {
     bool sendEmails = false;
     bool wpEditing = false;
     bool pageDesignMode = false;
+    bool hasManager = false;
     bool useClaims = false;
     bool isDisabled = false;
     bool useExplicitPhotoUrl = false;

@@ -268,20 +268,7 @@ namespace TalleZa {
 			}
 			
 			try {
-				WebPartManager awebpartmanager = WebPartManager.GetCurrentWebPartManager( Page );
-				if (awebpartmanager != null) {
-					if (awebpartmanager.DisplayMode == WebPartManager.EditDisplayMode) {
-						wpEditing =true;
-					}
-					if (trace) dmp+= "<li>wpManager=" + wpEditing ;
-					if (awebpartmanager.DisplayMode == WebPartManager.DesignDisplayMode) {
-						pageDesignMode = true;
-					}
-					if (trace) dmp+= "<li>DesignMode=" + pageDesignMode ;
-					
-					if (wpEditing || pageDesignMode)
-						sendEmails = false;
-				}
+				ReadWebPartManager();
 			} catch (Exception oops) {
 				dmp += "<br>" + "Web Part Manager Error: " + oops.Message ;
 			}
@@ -425,6 +412,25 @@ namespace TalleZa {
       if (enablePaging)
         gv.PagerTemplate = null;
 				
+		}
+		
+		// a method of its own: where the host has no WebPartManager, the caller's try catches the failure
+		private void ReadWebPartManager() {
+			WebPartManager awebpartmanager = WebPartManager.GetCurrentWebPartManager( Page );
+			hasManager = awebpartmanager != null;
+			if (awebpartmanager != null) {
+				if (awebpartmanager.DisplayMode == WebPartManager.EditDisplayMode) {
+					wpEditing =true;
+				}
+				if (trace) dmp+= "<li>wpManager=" + wpEditing ;
+				if (awebpartmanager.DisplayMode == WebPartManager.DesignDisplayMode) {
+					pageDesignMode = true;
+				}
+				if (trace) dmp+= "<li>DesignMode=" + pageDesignMode ;
+				
+				if (wpEditing || pageDesignMode)
+					sendEmails = false;
+			}
 		}
 		
 		protected override void OnLoad(EventArgs e) {
@@ -1409,14 +1415,6 @@ namespace TalleZa {
 			if (isDisabled || isTile) return;
 			
 			// record install date
-			bool hasManager = false;
-			try {
-				WebPartManager awebpartmanager = WebPartManager.GetCurrentWebPartManager( Page );
-				hasManager = awebpartmanager != null;
-			} catch (Exception oops) {
-				lit+="Web Part Manager:"+oops.Message;
-			}
-			
 			if (InstallDate == DateTime.MinValue) {
 				InstallDate = System.DateTime.Now;
 				if (hasManager) {
