@@ -915,7 +915,7 @@ namespace TalleZa {
 							uint weekDay = (uint) siteToday.DayOfWeek ;
 							if (trace) dmp += "<li>Day of week="+weekDay;
 							
-							DateTime dtFrom = siteNow.Subtract(new TimeSpan(daysPast,0,0,0));
+							DateTime dtFrom = siteToday.Subtract(new TimeSpan(daysPast,0,0,0));
 							DateTime dtTo = siteNow.AddDays(daysToShow);
 							if (includeWeekend && weekDay == 5 && daysToShow < 2) dtTo = dtTo.AddDays(2);
 							
