@@ -70,7 +70,7 @@ namespace Microsoft.SharePoint
 			Users = new SPUserCollection(users);
 			AllUsers = new SPUserCollection(users.Concat(StandIn.Groups("ad").Select(g => new SPUser { LoginName = g[2], Name = g[1], IsDomainGroup = true })));
 			Groups = new SPGroupCollection(StandIn.Groups("sp").Select(g => new SPGroup {
-				Name = g[1], Users = new SPUserCollection(g[3].Split(';').Select(m => AllUsers.Find(m)).Where(u => u != null))
+				Name = g[1], Users = new SPUserCollection(g[3].Split(';').Select(m => AllUsers.Find(m) ?? new SPUser { LoginName = m, Name = m }))
 			}));
 			CurrentUser = Users.Find(StandIn.Setting("SPCurrentUser"));
 		}

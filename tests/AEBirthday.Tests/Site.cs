@@ -29,7 +29,9 @@ namespace AEBirthday.Tests
 		public Site Person(string login, string birthday, string hireDate = "", string manager = "", string extra = "")
 		{
 			string[] cells = (extra + "\t\t\t").Split('\t');
-			profiles.Add(string.Join("\t", "contoso\\" + login, char.ToUpper(login[0]) + login.Substring(1), "Last" + login, "", login + "@contoso.example",
+			string account = login.Contains("\\") ? login.TrimStart('\\') : "contoso\\" + login;
+			login = login.Substring(login.IndexOf('\\') + 1);
+			profiles.Add(string.Join("\t", account, char.ToUpper(login[0]) + login.Substring(1), "Last" + login, "", login + "@contoso.example",
 				birthday, hireDate, manager, cells[0], cells[1], cells[2]));
 			return this;
 		}
