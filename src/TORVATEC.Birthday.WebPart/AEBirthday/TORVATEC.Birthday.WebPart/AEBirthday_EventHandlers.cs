@@ -73,7 +73,7 @@ namespace TalleZa {
 
 					headers.Add("to", to);
 					
-					if (_CCManager && !string.IsNullOrEmpty(manager)) {
+					if (_CCManager && !string.IsNullOrEmpty(manager) && manager != "&nbsp;") {
 						
 						if (trace) dmp+= "<br>Manager="+manager;
 						SPUser mgr = SPContext.Current.Site.RootWeb.Users[manager];
