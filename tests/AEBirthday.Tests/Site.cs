@@ -84,7 +84,7 @@ namespace AEBirthday.Tests
 		string Request(string verb, string query, byte[] body)
 		{
 			if (host == null) Lay();
-			var headers = new[] { new[] { "Host", "127.0.0.1:8080" }, new[] { "Content-Type", "application/x-www-form-urlencoded" } };
+			var headers = new[] { new[] { "Host", "127.0.0.1:8080" }, new[] { "Content-Type", "application/x-www-form-urlencoded" }, new[] { "Content-Length", body.Length.ToString() } };
 			Reply reply = host.Process(verb, "http://127.0.0.1:8080/Default.aspx" + (query.Length > 0 ? "?" + query : ""), headers, body);
 			lastPage = reply.Text;
 			return lastPage;

@@ -58,7 +58,7 @@ namespace TalleZa {
 			
 			AESDImagePath = System.Configuration.ConfigurationSettings.AppSettings["AEBD_ImagePath"];
 			
-			trace = HttpContext.Current.Request.QueryString["AETrace"]=="1";
+			trace = trace || HttpContext.Current.Request.QueryString["AETrace"]=="1";
 			
 		  bool useExPath = false ;
 			string baseStyleClass = "";
