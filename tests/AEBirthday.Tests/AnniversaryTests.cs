@@ -7,13 +7,11 @@ namespace AEBirthday.Tests
 	{
 		const string Hires = "Template=\"FirstName;LastName;SPS-HireDate\"";
 
-		static string Hired(int days, int years) => Site.Date(days, years);
-
 		[Fact]
 		public void YearlyAnniversariesShowTheDateAndRoundedYears()
 		{
-			var site = new Site().Person("soon", "", Hired(3, 10)).Person("just", "", Hired(-3, 1)).Person("new", "", Hired(-30, 0))
-				.Person("far", "", Hired(40, 4)).Person("noon", "", Hired(0, 6)).Part(Hires);
+			var site = new Site().Person("soon", "", Site.Date(3, 10)).Person("just", "", Site.Date(-3, 1)).Person("new", "", Site.Date(-30, 0))
+				.Person("far", "", Site.Date(40, 4)).Person("noon", "", Site.Date(0, 6)).Part(Hires);
 			string page = site.Get("type=2");
 			Assert.Equal(new[] { "Just", "Noon", "Soon" }, Site.Names(page));
 			Assert.Contains(DateTime.Today.AddDays(3).ToString("m") + " <nobr>(10 years)</nobr>", page);
@@ -24,14 +22,14 @@ namespace AEBirthday.Tests
 		[Fact]
 		public void NthAnniversaryListsOnlyThatAnniversary()
 		{
-			var site = new Site().Person("five", "", Hired(2, 5)).Person("six", "", Hired(2, 6)).Person("four", "", Hired(2, 4)).Part(Hires + " AnniversaryYears=\"5\"");
+			var site = new Site().Person("five", "", Site.Date(2, 5)).Person("six", "", Site.Date(2, 6)).Person("four", "", Site.Date(2, 4)).Part(Hires + " AnniversaryYears=\"5\"");
 			Assert.Equal(new[] { "Five" }, Site.Names(site.Get("type=1")));
 		}
 
 		[Fact]
 		public void EveryNYearsListsTheMultiplesOfN()
 		{
-			var site = new Site().Person("ten", "", Hired(3, 10)).Person("five", "", Hired(-2, 5)).Person("seven", "", Hired(3, 7)).Person("zero", "", Hired(3, 0))
+			var site = new Site().Person("ten", "", Site.Date(3, 10)).Person("five", "", Site.Date(-2, 5)).Person("seven", "", Site.Date(3, 7)).Person("zero", "", Site.Date(3, 0))
 				.Part(Hires);
 			string page = site.Get("type=3&anniversaryyears=5");
 			Assert.Equal(new[] { "Five", "Ten" }, Site.Names(page));
@@ -41,8 +39,8 @@ namespace AEBirthday.Tests
 		[Fact]
 		public void AnniversariesOptionListsTheGivenYearsAndHalfYears()
 		{
-			var site = new Site().Person("five", "", Hired(2, 5)).Person("half", "", DateTime.Today.AddYears(-12).AddMonths(-6).AddDays(2).ToString("yyyy-MM-dd"))
-				.Person("seven", "", Hired(2, 7)).Person("ten", "", Hired(-1, 10)).Part(Hires + " Options=\"anniversaries=5,10,12.5\"");
+			var site = new Site().Person("five", "", Site.Date(2, 5)).Person("half", "", DateTime.Today.AddYears(-12).AddMonths(-6).AddDays(2).ToString("yyyy-MM-dd"))
+				.Person("seven", "", Site.Date(2, 7)).Person("ten", "", Site.Date(-1, 10)).Part(Hires + " Options=\"anniversaries=5,10,12.5\"");
 			string page = site.Get("type=2");
 			Assert.Equal(new[] { "Ten", "Five", "Half" }, Site.Names(page));
 			Assert.Contains("(5 years)", page);
@@ -52,8 +50,8 @@ namespace AEBirthday.Tests
 		[Fact]
 		public void NewHiresAreThoseHiredInTheWindow()
 		{
-			var site = new Site().Person("fresh", "", Hired(-2, 0)).Person("coming", "", Hired(3, 0)).Person("old", "", Hired(-20, 0))
-				.Person("lastyear", "", Hired(-2, 1)).Part(Hires);
+			var site = new Site().Person("fresh", "", Site.Date(-2, 0)).Person("coming", "", Site.Date(3, 0)).Person("old", "", Site.Date(-20, 0))
+				.Person("lastyear", "", Site.Date(-2, 1)).Part(Hires);
 			Assert.Equal(new[] { "Fresh", "Coming" }, Site.Names(site.Get("type=4")));
 		}
 

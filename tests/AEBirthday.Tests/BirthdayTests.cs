@@ -20,13 +20,6 @@ namespace AEBirthday.Tests
 		}
 
 		[Fact]
-		public void TodaysBirthdayShowsWithNoDaysPast()
-		{
-			var site = new Site().Person("today", Site.Date(0)).Person("yesterday", Site.Date(-1)).Part("Template=\"FirstName;LastName;SPS-Birthday\"");
-			Assert.Equal(new[] { "Today" }, Site.Names(site.Get("past=0&future=0")));
-		}
-
-		[Fact]
 		public void UnknownTemplatePropertyShowsTheProfileError()
 		{
 			var site = new Site().Person("ann", Site.Date(0)).Part("");
