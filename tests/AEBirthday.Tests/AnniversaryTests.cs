@@ -63,7 +63,7 @@ namespace AEBirthday.Tests
 				.Part("Template=\"FirstName;LastName;DOB\" Options=\"birthdate=DOB|birthdateformat=ddmmyy\"");
 			string page = site.Get();
 			Assert.Equal(new[] { "Ann" }, Site.Names(page));
-			Assert.Matches(born.ToString("m") + @" - \d+ years</td>", page);
+			Assert.Contains(born.ToString("m") + " - " + (DateTime.Today.Year - born.Year) + " years</td>", page);
 		}
 
 		[Fact]

@@ -98,6 +98,7 @@ namespace TalleZa {
     string blinkingStar = "";
     string customDateFormat = "";
     ArrayList GroupMemberNames = new ArrayList();
+    Hashtable birthYears = new Hashtable();
     string detailViewUrl ="";
     string fieldTemplate="";
     string dmp = "";

@@ -360,7 +360,7 @@ namespace TalleZa {
 							// calculate number of years between DOB and today
 							Int32 dobYears = 0 ;
 							if (customDOBfmt == "ddmmyy") {
-								dobYears = System.DateTime.Now.Year - dt.Year;
+								dobYears = System.DateTime.Now.Year - (accountNameColumn >= 0 ? (int)birthYears[e.Row.Cells[accountNameColumn].Text] : dt.Year);
 								if (anniYears > 0) {
 									int mx = dobYears % anniYears ;
 									dobYears -= mx ;

@@ -1023,6 +1023,7 @@ namespace TalleZa {
 													} else {
 														customBD = System.DateTime.Parse(tempBD);
 													}
+													birthYears[accountName] = customBD.Year;
 													upday = new System.DateTime(2000,customBD.Month,customBD.Day) ;
 													if (customBD.Month==2 & customBD.Day==29) customBD = customBD.AddDays(-1) ;
 													if (trace) dmp+= "|tempBD="+customBD;
