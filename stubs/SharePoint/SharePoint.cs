@@ -1,7 +1,8 @@
 // Stand-in for SharePoint Server's object model (Microsoft.SharePoint), which can't be had here: the current site and
 // web, whose users are the people of the profile store and whose groups come from the tab-separated file of the site's
 // setting SPGroups (a line a group: kind sp or ad, display name, login name, ;-separated member logins). Signing in is
-// not rebuilt: the current user is the one whose login is setting SPCurrentUser.
+// not rebuilt: the current user is the one whose login is setting SPCurrentUser; the site collection's administrators
+// are the ;-separated logins of setting SPSiteAdmins.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -81,6 +82,7 @@ namespace Microsoft.SharePoint
 		public SPUserCollection AllUsers { get; }
 		public SPGroupCollection Groups { get; }
 		public SPUser CurrentUser { get; }
+		public bool UserIsSiteAdmin => CurrentUser != null && (StandIn.Setting("SPSiteAdmins") ?? "").Split(';').Any(a => StandIn.Is(a, CurrentUser.LoginName));
 		public SPRegionalSettings RegionalSettings { get; } = new SPRegionalSettings();
 		public void Dispose() { }
 	}

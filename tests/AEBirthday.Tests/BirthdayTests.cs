@@ -20,6 +20,16 @@ namespace AEBirthday.Tests
 		}
 
 		[Fact]
+		public void PrivateBirthdaysStayHiddenWhateverTheQueryOptions()
+		{
+			var site = new Site().Person("ann", Site.Date(0)).Person("bob", Site.Date(1), "", "", "\t\tSPS-Birthday")
+				.Part("Template=\"FirstName;LastName;SPS-Birthday\" Options=\"ignoreprivacy=3\"");
+			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get()));
+			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get("options=ignoreprivacy=1")));
+			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get("options=paging=1")));
+		}
+
+		[Fact]
 		public void UnknownTemplatePropertyShowsTheProfileError()
 		{
 			var site = new Site().Person("ann", Site.Date(0)).Part("");

@@ -51,6 +51,7 @@ namespace AEBirthday.Tests
 			Assert.Equal(new[] { "Ann" }, Site.Names(part));
 			Assert.Contains("<a href='https://www.vendor.example/apps/page.asp?Q=5787' target=_blank><font color=#c00>Evaluation Version</font></a>", part);
 			Assert.Contains("window.parent.document.getElementById('AEIF_7').height=document.getElementById('Part').scrollHeight", Ann().Get("ifr=7"));
+			Assert.Contains("getElementById('AEIF_7\\u0027);x(\\u0027').height", Ann().Get("ifr=" + Uri.EscapeDataString("7');x('")));
 		}
 	}
 }

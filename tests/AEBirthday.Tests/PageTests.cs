@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -35,6 +36,11 @@ namespace AEBirthday.Tests
 			Assert.DoesNotContain("vertical-align:middle", part);
 			Assert.Contains("</table>\n</div></div>The end</div><style>.x{}</style>", part.Replace("\r", ""));
 			Assert.Contains("<span class=AEBDheader>Nobody</span>", Five("HeaderText=\"Birthdays/empty=Nobody\"").Get("past=0&future=0&template=FirstName;LastName;SPS-HireDate&type=4"));
+			part = Site.Output(Five("").Get("header=" + Uri.EscapeDataString("<b>Hi</b>") + "&css=" + Uri.EscapeDataString("</style><b>")
+				+ "&options=" + Uri.EscapeDataString("footer=<b>end</b>|scroll=1px' onclick='x")));
+			Assert.Contains("<span class=AEBDheader>&lt;b&gt;Hi&lt;/b&gt;</span><div class=AEBDbody style='height:1px&#39; onclick=&#39;x;overflow-y:auto'>", part);
+			Assert.Contains("&lt;b&gt;end&lt;/b&gt;<style>", part);
+			Assert.DoesNotContain("</style><b>", part);
 		}
 
 		[Fact]
@@ -67,10 +73,15 @@ namespace AEBirthday.Tests
 		public void TraceSwitchesAddTheTraceList()
 		{
 			const string trace = "<ul style='clear:both;font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em'><li>SP Version=16|Build=10337";
-			Assert.Contains(trace, Five("").Get("AETrace=1"));
+			Site admin = Five("").Setting("SPCurrentUser", "contoso\\ann").Setting("SPSiteAdmins", "contoso\\ann");
+			Assert.Contains(trace, admin.Get("AETrace=1"));
+			Assert.Contains(trace, admin.Get("options=trace=1"));
 			Assert.Contains(trace, Five("Options=\"trace=1\"").Get());
 			Assert.Contains(trace, Five("ThumbnailHeight=\"9999\"").Get());
-			Assert.DoesNotContain(trace, Five("").Get());
+			Site viewer = Five("").Setting("SPCurrentUser", "contoso\\bob");
+			Assert.DoesNotContain(trace, viewer.Get());
+			Assert.DoesNotContain(trace, viewer.Get("AETrace=1"));
+			Assert.DoesNotContain(trace, viewer.Get("options=trace=1"));
 		}
 	}
 }

@@ -46,8 +46,22 @@ namespace AEBirthday.Tests
 		public Site Group(string line) { groups.Add(line); return this; }
 		public Site Setting(string key, string value) { settings[key] = value; return this; }
 
-		// the AEBirthday's attributes in the page's markup
-		public Site Part(string attributes) { part = attributes; return this; }
+		// the AEBirthday's attributes in the page's markup; once the site runs, the page is written anew (a change in the tool pane)
+		public Site Part(string attributes)
+		{
+			part = attributes;
+			if (host != null) {
+				WritePage();
+				System.Threading.Thread.Sleep(2000); // ASP.NET on Mono notices the change within a second
+			}
+			return this;
+		}
+
+		void WritePage() => File.WriteAllText(Path.Combine(Dir, "Default.aspx"), "<%@ Page Language=\"C#\" %>"
+			+ "<%@ Register Assembly=\"TORVATEC.Birthday.WebPart\" Namespace=\"TalleZa\" TagPrefix=\"AE\" %>"
+			+ "<%@ Register Assembly=\"Microsoft.SharePoint\" Namespace=\"Microsoft.SharePoint.WebPartPages\" TagPrefix=\"WP\" %>"
+			+ "<html><head runat=\"server\"><title>t</title></head><body><form id=\"f\" runat=\"server\"><WP:WebPartZone runat=\"server\" ID=\"Zone\">"
+			+ "<AE:AEBirthday runat=\"server\" ID=\"Part\" " + part + " /></WP:WebPartZone></form></body></html>");
 
 		void Lay()
 		{
@@ -56,14 +70,11 @@ namespace AEBirthday.Tests
 			string from = Path.GetDirectoryName(new Uri(typeof(SiteHost).Assembly.CodeBase).LocalPath);
 			foreach (string file in new[] { "TORVATEC.Birthday.WebPart.dll", "Microsoft.SharePoint.dll", "WebFrontEnd.exe" })
 				File.Copy(Path.Combine(from, file), Path.Combine(Dir, "bin", file));
+			// request validation is off, as in SharePoint's web.config
 			File.WriteAllText(Path.Combine(Dir, "web.config"), "<?xml version=\"1.0\"?><configuration><appSettings>"
 				+ string.Concat(settings.Select(s => "<add key=\"" + s.Key + "\" value=\"" + HttpUtility.HtmlAttributeEncode(s.Value) + "\"/>"))
-				+ "</appSettings><system.web><customErrors mode=\"Off\"/></system.web></configuration>");
-			File.WriteAllText(Path.Combine(Dir, "Default.aspx"), "<%@ Page Language=\"C#\" %>"
-				+ "<%@ Register Assembly=\"TORVATEC.Birthday.WebPart\" Namespace=\"TalleZa\" TagPrefix=\"AE\" %>"
-				+ "<%@ Register Assembly=\"Microsoft.SharePoint\" Namespace=\"Microsoft.SharePoint.WebPartPages\" TagPrefix=\"WP\" %>"
-				+ "<html><head runat=\"server\"><title>t</title></head><body><form id=\"f\" runat=\"server\"><WP:WebPartZone runat=\"server\" ID=\"Zone\">"
-				+ "<AE:AEBirthday runat=\"server\" ID=\"Part\" " + part + " /></WP:WebPartZone></form></body></html>");
+				+ "</appSettings><system.web><customErrors mode=\"Off\"/><pages validateRequest=\"false\"/><httpRuntime requestValidationMode=\"2.0\"/></system.web></configuration>");
+			WritePage();
 			File.WriteAllLines(Path.Combine(Dir, "App_Data", "profiles.txt"), profiles);
 			File.WriteAllLines(Path.Combine(Dir, "App_Data", "groups.txt"), groups);
 			host = SiteHost.Create(Dir);

@@ -14,7 +14,7 @@ namespace AEBirthday.Tests
 		public void TemplateSetsCaptionsHiddenColumnsSortStyleFormatAndLinks()
 		{
 			string page = Site.Output(People("ShowHeaderRow=\"true\" Template=\"^PictureURL;FirstName|Given;!LastName;**SPS-Birthday:color:red;"
-				+ "WorkEmail;PersonalSpace;Manager=&lt;b&gt;{v} of {FirstName}&lt;/b&gt;;Presence\"").Get());
+				+ "WorkEmail;PersonalSpace;Manager=&lt;b&gt;{v} of {FirstName}&lt;/b&gt;;Presence;AboutMe\"").Column("AboutMe", "<i>hi</i> &lt;u&gt;").Get());
 			Assert.Equal(new[] { "Bob", "Ann", "Cid" }, Regex.Matches(page, "<td[^>]*>([A-Z][a-z]+)</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray());
 			Assert.Contains("<th align=\"left\" scope=\"col\">Given</th>", page);
 			Assert.DoesNotContain("Lastann", page);
@@ -25,6 +25,7 @@ namespace AEBirthday.Tests
 			Assert.Contains("<a href='/my/personal/cid/' title='My Site..'>My Site</a>", page);
 			Assert.Contains("<a href='mailto:ann@contoso.example'><img src='/_layouts/15/images/TalleZa/email.png' hspace=9 border=0></a>", page);
 			Assert.Contains("sip='ann@contoso.example'", page);
+			Assert.Contains(">&lt;i&gt;hi&lt;/i&gt; &lt;u&gt;</td>", page);
 		}
 
 		[Fact]

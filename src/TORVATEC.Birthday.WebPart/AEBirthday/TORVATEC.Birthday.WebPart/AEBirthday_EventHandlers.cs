@@ -76,11 +76,16 @@ namespace TalleZa {
 					if (_CCManager && !string.IsNullOrEmpty(manager) && manager != "&nbsp;") {
 						
 						if (trace) dmp+= "<br>Manager="+manager;
-						SPUser mgr = SPContext.Current.Site.RootWeb.Users[manager];
-						if (trace) dmp+= "<br>Manager Email="+mgr.Email ;
-						
-						if (!string.IsNullOrEmpty(mgr.Email))
-							headers.Add("bcc",mgr.Email);
+						try {
+							SPUser mgr = SPContext.Current.Site.RootWeb.Users[manager];
+							if (trace) dmp+= "<br>Manager Email="+mgr.Email ;
+							
+							if (!string.IsNullOrEmpty(mgr.Email))
+								headers.Add("bcc",mgr.Email);
+						} catch (SPException oops) {
+							// a manager who is no user of the site gets no copy; the greeting still goes out
+							if (trace) dmp+= "<br>Manager Error="+oops.Message ;
+						}
 						
 					} else if (!string.IsNullOrEmpty(_BCCRecipient)) {
 						if (trace) dmp+= "<br>Bcc="+_BCCRecipient;
@@ -233,7 +238,7 @@ namespace TalleZa {
 											string accountName = e.Row.Cells[accountNameColumn].Text ;
 											myprofile = AESDMySite.Replace("{accountname}",accountName);
 										} else {
-											if (AESDMySite.Contains("person.aspx")) {
+											if (AESDMySite.Contains("person.aspx") && myprofile.Length >= 10) {
 												myprofile = myprofile.Substring(10).TrimEnd( '/') ;
 											}
 											myprofile = AESDMySite + myprofile ;
@@ -268,7 +273,7 @@ namespace TalleZa {
 									string accountName = e.Row.Cells[accountNameColumn].Text ;
 									val = AESDMySite.Replace("{accountname}",accountName);
 								} else {
-									if (AESDMySite.Contains("person.aspx")) {
+									if (AESDMySite.Contains("person.aspx") && val.Length >= 10) {
 										val = val.Substring(10).TrimEnd( '/') ;
 									}
 									val = AESDMySite + val ;
@@ -519,7 +524,7 @@ namespace TalleZa {
 										string accountName = e.Row.Cells[accountNameColumn].Text ;
 										profileUrl = AESDMySite.Replace("{accountname}",accountName);
 									} else {
-										if (AESDMySite.Contains("person.aspx")) {
+										if (AESDMySite.Contains("person.aspx") && profileUrl.Length >= 10) {
 											profileUrl = profileUrl.Substring(10).TrimEnd( '/') ;
 										}
 										profileUrl = AESDMySite + profileUrl ;
@@ -563,7 +568,7 @@ namespace TalleZa {
 										profileUrl = AESDMySite.Replace("{accountname}",accountName);
 									} else {
 										if (trace) dmp+= "<li>MySite/PreferredName="+profileUrl ;
-										if (AESDMySite.Contains("person.aspx")) {
+										if (AESDMySite.Contains("person.aspx") && profileUrl.Length >= 10) {
 											profileUrl = profileUrl.Substring(10).TrimEnd( '/') ;
 										}
 										profileUrl = AESDMySite + profileUrl ;
@@ -578,10 +583,9 @@ namespace TalleZa {
 							}
 							
 						} else {
-							// HTML tags?
-							if (val.Contains("&lt;")) {
-								val = val.Replace("&lt;","<"); val = val.Replace("&gt;",">");
-								val = val.Replace("&amp;","&"); val = val.Replace("&quot;","'");
+							// HTML tags are shown as text
+							if (val.Contains("&lt;") || val.Contains("<")) {
+								val = HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(val));
 								e.Row.Cells[ i ].Text = val ;
 							}
 						}

@@ -58,7 +58,7 @@ namespace TalleZa {
 			
 			AESDImagePath = System.Configuration.ConfigurationSettings.AppSettings["AEBD_ImagePath"];
 			
-			trace = trace || HttpContext.Current.Request.QueryString["AETrace"]=="1";
+			trace = trace || HttpContext.Current.Request.QueryString["AETrace"]=="1" && SPContext.Current.Web.UserIsSiteAdmin;
 			
 		  bool useExPath = false ;
 			string baseStyleClass = "";
@@ -85,6 +85,8 @@ namespace TalleZa {
 					oVal = opt.Substring(optPos+1) ;
 					opt = opt.Substring(0,optPos);
 				}
+				// option values from the query string are written as text
+				if (optionString != _Options) oVal = HttpUtility.HtmlEncode(oVal);
 						
 				switch (opt.ToLower()) {
 					case "dateformat" :
@@ -155,11 +157,13 @@ namespace TalleZa {
 						cssStyle = oVal ;
 						break;
 					case "trace":
-						trace = oVal == "1" ;
+						trace = oVal == "1" && (optionString == _Options || SPContext.Current.Web.UserIsSiteAdmin) ;
 						break;
 				}
 				dmp+="<li>Option " + opt + "=" + oVal ;
 			}
+			// privacy is the part's own option: the query string neither sets nor drops it
+			if (optionString != _Options) ignorePrivacy = Regex.Match("|" + _Options, @"\|ignoreprivacy=([^|]*)", RegexOptions.IgnoreCase).Groups[1].Value ;
 			
 			if (trace) {
 				dmp += "<li>Version=" + version ;
@@ -195,7 +199,7 @@ namespace TalleZa {
 			if (useExPath) siteCollectionURL="";
 			
 			if (HttpContext.Current.Request.QueryString["header"] != null) {
-				headerText = HttpContext.Current.Request.QueryString["header"];
+				headerText = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["header"]);
 			} else {
 				headerText = _HeaderText;
 			}
@@ -852,9 +856,9 @@ namespace TalleZa {
 			SPServiceContext context = null;
       
 			// get service context
+      SPSite tempSite = null;
 			try {
         if (!string.IsNullOrEmpty(siteName)) {
-          SPSite tempSite = null;
           if (siteName.ToLower()=="current") {
 						tempSite=SPContext.Current.Site;
 					} else {
@@ -1293,6 +1297,9 @@ namespace TalleZa {
 			} catch (Exception oops) { // get service context
 				lit+="<br>Unable to connect to SSP: "+oops.Message ;
 				return ;
+			} finally {
+				// the site opened here (not the current one) is released once the profiles are read
+				if (tempSite != null && siteName.ToLower() != "current") tempSite.Dispose();
 			}
 			
 			gv.Columns.Clear();
@@ -1431,7 +1438,7 @@ namespace TalleZa {
 						
 			// remember the day the mail job ran
 			DateTime today = System.DateTime.Today ;
-			HttpContext.Current.Cache.Insert(mailCacheKey,today.Year +"-"+today.Month+"-"+today.Day, null, DateTime.Now.AddHours(24), TimeSpan.Zero);
+			if (sendEmails) HttpContext.Current.Cache.Insert(mailCacheKey,today.Year +"-"+today.Month+"-"+today.Day, null, DateTime.Now.AddHours(24), TimeSpan.Zero);
 
 			int timeZoneOffset = 0 ;
 			
@@ -1536,8 +1543,8 @@ namespace TalleZa {
 				if (headerText.Contains("{fa-")) {
 					int nn = headerText.IndexOf("{fa-");
 					int mm = headerText.IndexOf("}",nn+4);
-					string  hIcon = headerText.Substring(nn+1,mm-nn-1);
 					if (mm>0) {
+						string  hIcon = headerText.Substring(nn+1,mm-nn-1);
 						headerText=headerText.Replace("{"+hIcon+"}","<i style='"+fontAwesomeStyle+"' class='fa "+hIcon+"' aria-hidden='true'></i>");
 					}
 				}
@@ -1609,7 +1616,7 @@ namespace TalleZa {
 				}
 			}
 			
-			if (!string.IsNullOrEmpty(cssStyle)) writer.Write("<style>"+cssStyle+"</style>");
+			if (!string.IsNullOrEmpty(cssStyle)) writer.Write("<style>"+cssStyle.Replace("<","\\3c ")+"</style>");
 			
 			if (slick) {
 				if (internet) {
@@ -1620,7 +1627,7 @@ namespace TalleZa {
 			}
 			
 			if (isSPFx) {
-				string ifrm = HttpContext.Current.Request.QueryString["ifr"];
+				string ifrm = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ifr"]);
 				string sizeScript = "<script type=\"text/javascript\">\n" ;
 				sizeScript+="window.onload=function() {window.parent.document.getElementById('AEIF_"+ifrm+"').height=document.getElementById('"+ this.ClientID +"').scrollHeight};\n" ;
 				sizeScript+="</script>\n" ;
