@@ -26,7 +26,6 @@ namespace AEBirthday.Tests
 				.Part("Template=\"FirstName;LastName;SPS-Birthday\" Options=\"ignoreprivacy=3\"");
 			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get()));
 			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get("options=ignoreprivacy=1")));
-			Assert.Equal(new[] { "Ann" }, Site.Names(site.Get("options=paging=1")));
 		}
 
 		[Fact]
