@@ -77,7 +77,7 @@ namespace TalleZa {
     public static string licenseInfo = "";
 		
     string lic = "" ;
-    string lit = "" ;
+    string errorText = "" ;
     ArrayList ColumnNames = new ArrayList() ;
     bool gvOK = true ;
     SPGridView gv;
@@ -106,8 +106,8 @@ namespace TalleZa {
 
     System.Web.UI.LiteralControl headText;
 
-    int thumbHeight;
     int thumbWidth;
+    int thumbHeight;
     string cssStyle = "";
     string alternateRowColor ="";
     bool showAllLinks;
@@ -137,7 +137,7 @@ namespace TalleZa {
     DateTime siteToday;
     bool mySitePopup;
     int[] anniversaryYears = new int[99];
-    int birthdayInstanceCounter;
+    int instanceId;
     string fontAwesomeStyle = "";
     bool includeWeekend = true;
     bool sendEmails = false;

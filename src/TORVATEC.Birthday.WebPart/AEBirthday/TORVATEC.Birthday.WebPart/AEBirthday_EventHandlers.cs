@@ -54,7 +54,7 @@ namespace TalleZa {
 							subject = subject.Replace("{"+cname+"}",val);
 						}
 					} catch (Exception oops) {
-						lit += "<br>E-Mail Error in column "+i+" ("+myTable.Columns[i].ColumnName+"): "+oops.Message ;
+						errorText += "<br>E-Mail Error in column "+i+" ("+myTable.Columns[i].ColumnName+"): "+oops.Message ;
 						if (trace) dmp += "<li>" + oops.StackTrace ;
 					}
 				}
@@ -117,7 +117,7 @@ namespace TalleZa {
         }
         catch (Exception oops)
         {
-		  lit += "<br>Page Index Error:"+oops.Message ;
+		  errorText += "<br>Page Index Error:"+oops.Message ;
         }
 			}
 
@@ -183,8 +183,8 @@ namespace TalleZa {
 								}
 
                 string photoWidth = "";
-                if (thumbHeight!=0) photoWidth = " width="+thumbHeight ;
-                if (thumbWidth>0) photoWidth += " height="+thumbWidth;
+                if (thumbWidth!=0) photoWidth = " width="+thumbWidth ;
+                if (thumbHeight>0) photoWidth += " height="+thumbHeight;
 
 								if (!string.IsNullOrEmpty(AESDImagePath)) {
 
@@ -215,8 +215,8 @@ namespace TalleZa {
               } else if (!string.IsNullOrEmpty(defaultImage)) {
 								
 								string photoDefWidth = "";
-                if (thumbHeight!=0) photoDefWidth = " width="+thumbHeight ;
-                if (thumbWidth>0) photoDefWidth += " height="+thumbWidth;
+                if (thumbWidth!=0) photoDefWidth = " width="+thumbWidth ;
+                if (thumbHeight>0) photoDefWidth += " height="+thumbHeight;
 								
 								e.Row.Cells[i].Text = "<img class=AEBDphoto src='" + defaultImage + "' border=0" + photoDefWidth + photoCSS + ">" ;
 								
@@ -281,25 +281,25 @@ namespace TalleZa {
 							}
 							sendTo = val;
 							
-							string anniTitle = mySiteLink ;
-							if (string.IsNullOrEmpty(anniTitle)) {
+							string mySiteTitle = mySiteLink ;
+							if (string.IsNullOrEmpty(mySiteTitle)) {
 								// default
-								anniTitle = "My Site" ;
-							} else if (anniTitle.ToLower() == "mysite.gif") {
+								mySiteTitle = "My Site" ;
+							} else if (mySiteTitle.ToLower() == "mysite.gif") {
 								string mySitePic = "" ;
 								if (SPVersion>=15) {
 									mySitePic = "/_layouts/15/images/TalleZa/mysite.gif" ;
 								} else {
 								  mySitePic = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TalleZa.mysite.gif");
 								}
-								anniTitle = "<img hspace=4 src='"+mySitePic+"' border=0 title='My Site..'>";
-							} else	if (anniTitle.EndsWith(".gif") || anniTitle.EndsWith(".jpg") || anniTitle.EndsWith(".png")) {
-								anniTitle = "<img src='"+anniTitle+"' border=0 title='My Site..'>";
+								mySiteTitle = "<img hspace=4 src='"+mySitePic+"' border=0 title='My Site..'>";
+							} else	if (mySiteTitle.EndsWith(".gif") || mySiteTitle.EndsWith(".jpg") || mySiteTitle.EndsWith(".png")) {
+								mySiteTitle = "<img src='"+mySiteTitle+"' border=0 title='My Site..'>";
 							}
 							if (mySitePopup && SPVersion >= 14) {
-                e.Row.Cells[i].Text = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"+val+"', title:'Details'})}tdql1();\" href=\"#\">" + anniTitle + "</a>" ;
+                e.Row.Cells[i].Text = "<a onclick=\"javascript:function showDetails(){SP.UI.ModalDialog.showModalDialog({url:'"+val+"', title:'Details'})}showDetails();\" href=\"#\">" + mySiteTitle + "</a>" ;
               } else {
-                e.Row.Cells[i].Text = "<a href='"+val+"' title='My Site..'"+mySiteTarget+">" + anniTitle + "</a>" ;
+                e.Row.Cells[i].Text = "<a href='"+val+"' title='My Site..'"+mySiteTarget+">" + mySiteTitle + "</a>" ;
               }
 						} else if (cname == "Presence") {
 			
@@ -307,7 +307,7 @@ namespace TalleZa {
 							string pawn = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('"+val+"')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AEMWP_pawn_"+val+"\" >&nbsp;</span>" ;
 							if (SPVersion >= 15) {
 								pawnID++;
-								string pawnSpanID = "imn_"+birthdayInstanceCounter+"_"+pawnID;
+								string pawnSpanID = "imn_"+instanceId+"_"+pawnID;
 								string style = "" ;
 								pawn = "<span class='ms-imnSpan' style='white-space:nowrap'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'[sty]><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='"+pawnSpanID+",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='"+val+"' showofflinepawn='1'></span></a>";
 								if (presence=="photo") {
@@ -473,11 +473,11 @@ namespace TalleZa {
 						
 						} else if (val.Contains("@") && val.Contains(".") && !val.Contains(" ") && val.Length < 50 ) {
 							
-							string mStar = "";
+							string mailIcon = "";
 							if (SPVersion >= 15) {
-								mStar = "/_layouts/15/images/TalleZa/email.png";
+								mailIcon = "/_layouts/15/images/TalleZa/email.png";
 							} else {
-								mStar = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TalleZa.email.png");
+								mailIcon = this.Page.ClientScript.GetWebResourceUrl(this.GetType(), "TalleZa.email.png");
 							}
 							if (!string.IsNullOrEmpty(mailParameters)) {
 								string mailParms = mailParameters ;
@@ -489,9 +489,9 @@ namespace TalleZa {
 								}
 								val = val + "?" + mailParms;
 							}
-							string mmstle = "" ;
-							if (cardLayout) mmstle = " style='margin:3px auto 1px auto'";
-							e.Row.Cells[i].Text = "<a href='mailto:"+val+"'><img src='" + mStar + "' hspace=9 border=0" + mmstle + "></a>";
+							string mailIconStyle = "" ;
+							if (cardLayout) mailIconStyle = " style='margin:3px auto 1px auto'";
+							e.Row.Cells[i].Text = "<a href='mailto:"+val+"'><img src='" + mailIcon + "' hspace=9 border=0" + mailIconStyle + "></a>";
 						
 						} else if (cname == "LastName" && mySiteLink == "LastName" && personalSpaceColumn >=0) {
 						
@@ -532,7 +532,7 @@ namespace TalleZa {
 								}
 								if (mySitePopup && SPVersion >= 14) {
 									profileUrl = profileUrl.Replace(@"\",@"\\");
-                  val = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"+profileUrl+"', title:'Details'})}tdql1();\" href=\"#\">" + val + "</a>" ;
+                  val = "<a onclick=\"javascript:function showDetails(){SP.UI.ModalDialog.showModalDialog({url:'"+profileUrl+"', title:'Details'})}showDetails();\" href=\"#\">" + val + "</a>" ;
                 } else {
                   val = "<a href='"+profileUrl+"' title='My Site..'"+mySiteTarget+">" + val + "</a>" ;
                 }
@@ -575,7 +575,7 @@ namespace TalleZa {
 									}
 								}
 								if (mySitePopup && SPVersion >= 14) {
-                  val = "<a onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'"+profileUrl+"', title:'Details'})}tdql1();\" href=\"#\">" + val + "</a>" ;
+                  val = "<a onclick=\"javascript:function showDetails(){SP.UI.ModalDialog.showModalDialog({url:'"+profileUrl+"', title:'Details'})}showDetails();\" href=\"#\">" + val + "</a>" ;
                 } else {
                   val = "<a href='"+profileUrl+"' title='My Site..'"+mySiteTarget+">" + val + "</a>" ;
                 }
@@ -668,7 +668,7 @@ namespace TalleZa {
 					
 					
 				} catch (Exception oops) {
-					lit += "<br>Row Error in column "+i+" ("+myTable.Columns[i].ColumnName+"): "+oops.Message ;
+					errorText += "<br>Row Error in column "+i+" ("+myTable.Columns[i].ColumnName+"): "+oops.Message ;
 					if (trace) dmp += "<li>" + oops.StackTrace ;
 				}
 				

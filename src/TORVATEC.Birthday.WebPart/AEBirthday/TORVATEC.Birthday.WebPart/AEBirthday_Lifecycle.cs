@@ -29,11 +29,11 @@ namespace TalleZa {
 	{
 
 		protected override void OnInit (System.EventArgs e) {
-			thumbHeight = _ThumbnailHeight ; trace = _ThumbnailHeight==9999 ;
-			if (trace) thumbHeight = 32;
-			if (thumbHeight >= 1000) {
-				thumbWidth = thumbHeight % 100 ;
-				thumbHeight = thumbHeight / 100 ;
+			thumbWidth = _ThumbnailHeight ; trace = _ThumbnailHeight==9999 ;
+			if (trace) thumbWidth = 32;
+			if (thumbWidth >= 1000) {
+				thumbHeight = thumbWidth % 100 ;
+				thumbWidth = thumbWidth / 100 ;
 			}
 			SPVersion = SPFarm.Local.BuildVersion.Major;
 			SPBuild = SPFarm.Local.BuildVersion.Build;
@@ -175,24 +175,24 @@ namespace TalleZa {
 			
 			layout = _Layout;
 			if (HttpContext.Current.Request.QueryString["layout"] != null) {
-				string laystyle = HttpContext.Current.Request.QueryString["layout"];
-				int aell = 0 ;
-				if (int.TryParse(laystyle,out aell)){
-					layout = (LayoutOptions) aell ;
+				string layoutType = HttpContext.Current.Request.QueryString["layout"];
+				int layoutNbr = 0 ;
+				if (int.TryParse(layoutType,out layoutNbr)){
+					layout = (LayoutOptions) layoutNbr ;
 				} else {
-					layout = (LayoutOptions) Enum.Parse(typeof(LayoutOptions),laystyle);
+					layout = (LayoutOptions) Enum.Parse(typeof(LayoutOptions),layoutType);
 				}
 			}
 			if (trace) dmp += "<li>Layout=" + layout ;
 			if (layout == LayoutOptions.Cards) cardLayout = true;
 			if (layout == LayoutOptions.Carousel) cardLayout = slick = true;
 			if (cardLayout) {
-				thumbHeight = 72 ;
+				thumbWidth = 72 ;
 			}
 			
-			Random aer = new Random(Guid.NewGuid().GetHashCode());
-      birthdayInstanceCounter = aer.Next(999999);
-			if (trace) dmp += "<li>Instance=" + birthdayInstanceCounter ;
+			Random random = new Random(Guid.NewGuid().GetHashCode());
+      instanceId = random.Next(999999);
+			if (trace) dmp += "<li>Instance=" + instanceId ;
 				
 			siteCollectionURL = SPContext.Current.Site.RootWeb.Url;
 			if (trace) dmp += "<li>Site Collection URL=" + siteCollectionURL ;
@@ -445,7 +445,7 @@ namespace TalleZa {
 			dmp += "<li><b>ONLOAD</b>";
 			
 			isTile = HttpContext.Current.Request.QueryString["wp"] != null;
-			if (isTile) thumbHeight = 42;
+			if (isTile) thumbWidth = 42;
 			
 			isSPFx = !string.IsNullOrEmpty(Page.Request.QueryString["ifr"]);
 			
@@ -514,7 +514,7 @@ namespace TalleZa {
 				}
 			} catch (Exception oops) {
 				this.Controls.Clear();
-				lit += "OnLoad error: " + oops.Message;
+				errorText += "OnLoad error: " + oops.Message;
 				dmp += "<li>OnLoad error: " + oops.StackTrace;
 			}
 		}
@@ -561,7 +561,7 @@ namespace TalleZa {
 						if (trace) dmp+= "<li>recursive resolving.. " + info.LoginName;
 						ResolveGroup(web,info.LoginName,suppressDomain);
 						} catch (Exception oops) {
-							lit += "<br>Resolve Error:"+oops.Message ;
+							errorText += "<br>Resolve Error:"+oops.Message ;
 						}
 					} else {
 						
@@ -693,7 +693,7 @@ namespace TalleZa {
 				}
 
 			} catch (Exception oops) {
-				lit+="<br>DataTable Error: "+oops.Message;
+				errorText+="<br>DataTable Error: "+oops.Message;
 				return;
 			}
 			
@@ -701,7 +701,7 @@ namespace TalleZa {
 			
 			if (!string.IsNullOrEmpty(_GroupFilter)) {
 				
-				SPSecurity.CodeToRunElevated rge = null;
+				SPSecurity.CodeToRunElevated elevatedCode = null;
 				
 				string groupFilter = _GroupFilter;
 				bool suppressDomain = false;
@@ -753,16 +753,16 @@ namespace TalleZa {
 								using (SPWeb eWeb = eSite.OpenWeb())
 								{
 									try {
-										string[] gggs = groupFilter.Split(';');
-										for (int ggx=0 ; ggx<gggs.Length ; ggx++){
-											SPPrincipalInfo[] adGroupUsers = SPUtility.GetPrincipalsInGroup(eWeb,gggs[ggx].Substring(1),3999,out maxCount);
+										string[] groupNames = groupFilter.Split(';');
+										for (int g=0 ; g<groupNames.Length ; g++){
+											SPPrincipalInfo[] adGroupUsers = SPUtility.GetPrincipalsInGroup(eWeb,groupNames[g].Substring(1),3999,out maxCount);
 											foreach (SPPrincipalInfo adGroupUser in adGroupUsers) {
 												if (trace) dmp+= "<li>AD Group (elevated)="+adGroupUser.DisplayName+"; "+adGroupUser.LoginName;
 												GroupMemberNames.Add(adGroupUser.LoginName.ToLower());
 											}
 										}
 									} catch (Exception oops) {
-										lit += "<br>AD Group Filter Error (elevated):"+oops.Message ;
+										errorText += "<br>AD Group Filter Error (elevated):"+oops.Message ;
 									}
 								}
 							}
@@ -771,12 +771,12 @@ namespace TalleZa {
 					} else {
 						
 						try {
-							string[] gggs = groupFilter.Split(';');
-							for (int ggx=0 ; ggx<gggs.Length ; ggx++){
-								ResolveGroup(myWeb,gggs[ggx].Substring(1),suppressDomain);
+							string[] groupNames = groupFilter.Split(';');
+							for (int g=0 ; g<groupNames.Length ; g++){
+								ResolveGroup(myWeb,groupNames[g].Substring(1),suppressDomain);
 							}
 						} catch (Exception oops) {
-							lit += "<br>AD Group Filter Error:"+oops.Message ;
+							errorText += "<br>AD Group Filter Error:"+oops.Message ;
 							return;
 						}
 						
@@ -793,17 +793,17 @@ namespace TalleZa {
 					}
 					
 					if (asElevated) {
-						if (rge == null) {
-						rge = new SPSecurity.CodeToRunElevated(delegate() {
+						if (elevatedCode == null) {
+						elevatedCode = new SPSecurity.CodeToRunElevated(delegate() {
 							using (SPSite eSite = new SPSite(myWeb.Site.Url))
 							{
 								using (SPWeb eWeb = eSite.OpenWeb())
 								{
 									try {
-										string[] gggs = groupFilter.Split(';');
-										for (int ggx=0 ; ggx<gggs.Length ; ggx++){
-											if (trace) dmp+= "<li>resolving group (elevated):"+gggs[ggx];
-											SPGroup myGroup = eWeb.Groups[gggs[ggx]];
+										string[] groupNames = groupFilter.Split(';');
+										for (int g=0 ; g<groupNames.Length ; g++){
+											if (trace) dmp+= "<li>resolving group (elevated):"+groupNames[g];
+											SPGroup myGroup = eWeb.Groups[groupNames[g]];
 											foreach (SPUser gUser in myGroup.Users) {
 												string displayName = gUser.LoginName ;
 												if (trace) dmp+= "<li>-"+gUser.Name+"; "+displayName;
@@ -815,22 +815,22 @@ namespace TalleZa {
 											}
 										}
 									} catch (Exception oops) {
-										lit += "<br>Group Filter Error: "+oops.Message ;
+										errorText += "<br>Group Filter Error: "+oops.Message ;
 										return;
 									}
 								}
 							}
 						});
 						}
-						SPSecurity.RunWithElevatedPrivileges(rge);
+						SPSecurity.RunWithElevatedPrivileges(elevatedCode);
 						
 					} else {
 						
 						try {
-							string[] gggs = groupFilter.Split(';');
-							for (int ggx=0 ; ggx<gggs.Length ; ggx++){
-								if (trace) dmp+= "<li>resolving group:"+gggs[ggx];
-								SPGroup myGroup = myWeb.Groups[gggs[ggx]];
+							string[] groupNames = groupFilter.Split(';');
+							for (int g=0 ; g<groupNames.Length ; g++){
+								if (trace) dmp+= "<li>resolving group:"+groupNames[g];
+								SPGroup myGroup = myWeb.Groups[groupNames[g]];
 								foreach (SPUser gUser in myGroup.Users) {
 									string displayName = gUser.LoginName ;
 									if (trace) dmp+= "<li>-"+gUser.Name+"; "+displayName;
@@ -842,7 +842,7 @@ namespace TalleZa {
 								}
 							}
 						} catch (Exception oops) {
-							lit += "<br>Group Filter Error: "+oops.Message ;
+							errorText += "<br>Group Filter Error: "+oops.Message ;
 							return;
 						}
 					
@@ -910,7 +910,7 @@ namespace TalleZa {
 								}
 							} catch (Exception oops) {
 							    if (HttpContext.Current == null) HttpContext.Current = saveContext;
-								lit+="<br>User Profile Property Error for <b>"+tempProperty+"</b>: "+oops.Message ;
+								errorText+="<br>User Profile Property Error for <b>"+tempProperty+"</b>: "+oops.Message ;
 								return;
 							}
 							
@@ -941,7 +941,7 @@ namespace TalleZa {
 									dtTo = dtFrom.AddDays(6);
 								} catch (Exception oops) {
 								  if (HttpContext.Current == null) HttpContext.Current = saveContext;
-									lit += "<br>Current Week Error:"+oops.Message;
+									errorText += "<br>Current Week Error:"+oops.Message;
 									return;
 								}
 							}
@@ -1263,7 +1263,7 @@ namespace TalleZa {
 												
 											}
 										} catch (Exception oops) {
-											lit+="<br>User Profile Property <b>"+cname+"</b>: "+oops.Message ;
+											errorText+="<br>User Profile Property <b>"+cname+"</b>: "+oops.Message ;
 										}
 										
 									} // for i
@@ -1277,12 +1277,12 @@ namespace TalleZa {
 							HttpContext.Current = saveContext ;
 
 							if (trace) dmp+= "<li>Nbr of user profiles="+nbrProfiles;
-							if (nbrProfiles == 0) lit += "No User Profiles found" ;
+							if (nbrProfiles == 0) errorText += "No User Profiles found" ;
 
 						} catch (Exception oops) {
 
 					    if (HttpContext.Current == null) HttpContext.Current = saveContext;
-					    lit+="<br>User Profile Error for "+accountName+" ("+reason+"): "+oops.Message ;
+					    errorText+="<br>User Profile Error for "+accountName+" ("+reason+"): "+oops.Message ;
 					    if (trace) dmp+= "<li>" + oops.StackTrace ;
 						
 						} // try read in profiles
@@ -1290,12 +1290,12 @@ namespace TalleZa {
 					}); // elevated security
 					
 				} catch (Exception oops ) {
-					lit+="<br>Error retrieving User Profile: "+oops.Message;
+					errorText+="<br>Error retrieving User Profile: "+oops.Message;
 					return;
 				}
 			
 			} catch (Exception oops) { // get service context
-				lit+="<br>Unable to connect to SSP: "+oops.Message ;
+				errorText+="<br>Unable to connect to SSP: "+oops.Message ;
 				return ;
 			} finally {
 				// the site opened here (not the current one) is released once the profiles are read
@@ -1332,7 +1332,7 @@ namespace TalleZa {
 				gv.Columns.Add(bf);
 				
 				} catch {
-					lit += "<br>User Profile Property not found: "+columns[i];
+					errorText += "<br>User Profile Property not found: "+columns[i];
 					return ;
 				}
 			} // headers
@@ -1393,7 +1393,7 @@ namespace TalleZa {
               }
             }
           } catch (Exception oops) {
-            lit += "Property Filter Date Error:"+xpropFilter+"<br>"+oops.Message ;
+            errorText += "Property Filter Date Error:"+xpropFilter+"<br>"+oops.Message ;
           }
           // username
           SPUser loggedInUser = null ;
@@ -1550,11 +1550,11 @@ namespace TalleZa {
 				}
 				
 				if (!string.IsNullOrEmpty(_ImageURL)) {
-					string hhh = "";
+					string heightStyle = "";
 					if (headerHeight > 0) {
-						hhh= " height:" + headerHeight + "px;";
+						heightStyle= " height:" + headerHeight + "px;";
 					}
-					writer.Write("<div class=AEBDheader style='padding:5px;"+hhh+" background-image: url("+_ImageURL+")'>");
+					writer.Write("<div class=AEBDheader style='padding:5px;"+heightStyle+" background-image: url("+_ImageURL+")'>");
 					writer.Write(headerText);
 					writer.Write("</div>");
 				} else if (headerHeight>0) {
@@ -1602,7 +1602,7 @@ namespace TalleZa {
 				writer.Write("Web Part not configured yet!");
 			}
 			
-			writer.Write(lit) ;
+			writer.Write(errorText) ;
 			
 			if (lic != "") {
 				writer.Write("<br>" + lic);
