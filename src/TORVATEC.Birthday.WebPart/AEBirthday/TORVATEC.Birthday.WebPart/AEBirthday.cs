@@ -164,7 +164,6 @@ namespace TalleZa {
     bool cardLayout = false;
     bool slick = false;
     LayoutOptions layout;
-    string layouts = "/_layouts/";
 		
 		public enum ViewOptions
 		{

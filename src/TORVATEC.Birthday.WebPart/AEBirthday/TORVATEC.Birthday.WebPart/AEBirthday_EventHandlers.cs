@@ -603,8 +603,7 @@ namespace TalleZa {
 							format = format.Replace(",",";");
 							for (int j=0; j<myTable.Columns.Count; j++) {
 								if (format.Contains("{"+myTable.Columns[j].ColumnName+"}")) {
-									int jj = j ;
-									string parm = e.Row.Cells[jj].Text;
+									string parm = e.Row.Cells[j].Text;
 									if (parm != "&nbsp;") {
 										emptyCell = false ;
 										// date formatting

@@ -595,8 +595,7 @@ namespace TalleZa {
 			
 			dmp+= "<li><b>POPULATEDATASET</b>";
 			
-			string fieldString = @fieldTemplate ;
-			string[] columns = fieldString.Split(';');
+			string[] columns = fieldTemplate.Split(';');
 			
 			formats = fieldTemplate.Split(';');
 			styles = fieldTemplate.Split(';');
@@ -916,12 +915,12 @@ namespace TalleZa {
 							
 							int nbrProfiles = 0 ;
 
-							uint weekDay = (uint) siteToday.DayOfWeek ;
+							int weekDay = (int) siteToday.DayOfWeek ;
 							if (trace) dmp += "<li>Day of week="+weekDay;
 							
 							DateTime dtFrom = siteToday.Subtract(new TimeSpan(daysPast,0,0,0));
 							DateTime dtTo = siteNow.AddDays(daysToShow);
-							if (includeWeekend && weekDay == 5 && daysToShow < 2) dtTo = dtTo.AddDays(2);
+							if (includeWeekend && weekDay == (int) DayOfWeek.Friday && daysToShow < 2) dtTo = dtTo.AddDays(2);
 							
 							if (daysPast==182 && daysToShow==182) {
 								// show birthdays to the end of the year
@@ -937,7 +936,7 @@ namespace TalleZa {
 							}
 							if (_OnlyCurrentWeek) {
 								try {
-									dtFrom=siteToday.AddDays(- (int)weekDay);
+									dtFrom=siteToday.AddDays(- weekDay);
 									dtTo = dtFrom.AddDays(6);
 								} catch (Exception oops) {
 								  if (HttpContext.Current == null) HttpContext.Current = saveContext;
