@@ -15,28 +15,40 @@ namespace WebFrontEnd
 {
 	public static class Program
 	{
+		static string site;
+		static SiteHost host;
+
 		public static void Main(string[] args)
 		{
-			string site = Path.GetFullPath(args[0]);
+			site = Path.GetFullPath(args[0]);
 			int port = args.Length > 1 ? int.Parse(args[1]) : 8080;
-			SiteHost host = SiteHost.Create(site);
+			host = SiteHost.Create(site);
 			var listener = new HttpListener();
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			listener.Start();
 			Console.WriteLine("Serving " + site + " on http://127.0.0.1:" + port + "/");
 			while (true) {
 				HttpListenerContext context = listener.GetContext();
-				ThreadPool.QueueUserWorkItem(_ => Serve(host, context));
+				ThreadPool.QueueUserWorkItem(_ => Serve(context));
 			}
 		}
 
-		static void Serve(SiteHost host, HttpListenerContext context)
+		static void Serve(HttpListenerContext context)
 		{
 			try {
 				var body = new MemoryStream();
 				context.Request.InputStream.CopyTo(body);
 				var headers = context.Request.Headers.AllKeys.Select(k => new[] { k, context.Request.Headers[k] }).ToArray();
-				Reply reply = host.Process(context.Request.HttpMethod, context.Request.Url.ToString(), headers, body.ToArray());
+				SiteHost used = host;
+				Func<Reply> process = () => host.Process(context.Request.HttpMethod, context.Request.Url.ToString(), headers, body.ToArray());
+				Reply reply;
+				try {
+					reply = process();
+				} catch (AppDomainUnloadedException) {
+					// a change to web.config or bin has unloaded the site's domain, as IIS restarts a site: host the site anew
+					lock (site) if (host == used) host = SiteHost.Create(site);
+					reply = process();
+				}
 				context.Response.StatusCode = reply.Status;
 				foreach (string[] header in reply.Headers) {
 					if (header[0] == "Content-Type") context.Response.ContentType = header[1];

@@ -6,6 +6,9 @@ using System.Text.RegularExpressions;
 using System.Web;
 using WebFrontEnd;
 
+// Mono's calls across application domains are not safe while several threads create domains and call into them
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AEBirthday.Tests
 {
 	// A site folder laid out for one test: the assemblies in bin, web.config, one page holding the web part in the
