@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -44,8 +45,9 @@ namespace WebFrontEnd
 				Reply reply;
 				try {
 					reply = process();
-				} catch (AppDomainUnloadedException) {
-					// a change to web.config or bin has unloaded the site's domain, as IIS restarts a site: host the site anew
+				} catch (Exception gone) when (gone is AppDomainUnloadedException || gone is RemotingException) {
+					// a change to web.config or bin has unloaded the site's domain, as IIS restarts a site (after a web.config
+					// error, the host is gone without the domain saying so): host the site anew
 					lock (site) if (host == used) host = SiteHost.Create(site);
 					reply = process();
 				}
@@ -148,5 +150,6 @@ namespace WebFrontEnd
 
 		public override void FlushResponse(bool finalFlush) { }
 		public override void EndOfRequest() => Done.Set();
+		public override void CloseConnection() => Done.Set(); // ASP.NET's error page, and its 503 while the site shuts down, end here
 	}
 }

@@ -80,6 +80,8 @@ namespace AEBirthday.Tests
 			WritePage();
 			File.WriteAllLines(Path.Combine(Dir, "App_Data", "profiles.txt"), profiles);
 			File.WriteAllLines(Path.Combine(Dir, "App_Data", "groups.txt"), groups);
+			// Mono's own polling file watcher: each site's inotify watchers would soon pass the kernel's limit of 128 instances
+			Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "1");
 			host = SiteHost.Create(Dir);
 		}
 
